@@ -2,10 +2,6 @@ using CommandLine;
 
 namespace x509util
 {
-    /// <summary>
-    /// The extraction beyond reading the file is not carried out yet; the index and output options
-    /// are accepted but unused.
-    /// </summary>
     [Verb("cmsextract", HelpText = "Extract a certificate from a CMS")]
     internal class OptionCMSExtract : OptionBase
     {

@@ -224,13 +224,13 @@ namespace x509util
                 {
                     ECParameters ecParams = publicKeyECDSA.ExportParameters(false);
                     ECCurve ecCurve;
-                    // Curves are matched by friendly name, so only P-256, P-384 and P-521 are
+                    // Curves are matched by OID value, so only P-256, P-384 and P-521 are
                     // supported.
-                    if (ecParams.Curve.Oid.FriendlyName.Equals(ECCurve.NamedCurves.nistP256.Oid.FriendlyName))
+                    if (ecParams.Curve.Oid.Value.Equals(ECCurve.NamedCurves.nistP256.Oid.Value))
                         ecCurve = ECCurve.NamedCurves.nistP256;
-                    else if (ecParams.Curve.Oid.FriendlyName.Equals(ECCurve.NamedCurves.nistP384.Oid.FriendlyName))
+                    else if (ecParams.Curve.Oid.Value.Equals(ECCurve.NamedCurves.nistP384.Oid.Value))
                         ecCurve = ECCurve.NamedCurves.nistP384;
-                    else if (ecParams.Curve.Oid.FriendlyName.Equals(ECCurve.NamedCurves.nistP521.Oid.FriendlyName))
+                    else if (ecParams.Curve.Oid.Value.Equals(ECCurve.NamedCurves.nistP521.Oid.Value))
                         ecCurve = ECCurve.NamedCurves.nistP521;
                     else
                         throw new SecurityException("Unknow Elliptic curve");
@@ -290,6 +290,10 @@ namespace x509util
         private static int RunCMSExtractAndReturnExitCode(OptionCMSExtract opts)
         {
             byte[] data = System.IO.File.ReadAllBytes(opts.CMSFile);
+            Asn1Set certificates = Org.BouncyCastle.Asn1.Cms.SignedData.GetInstance(Org.BouncyCastle.Asn1.Cms.ContentInfo.GetInstance(Asn1Object.FromByteArray(data)).Content).Certificates;
+            if ((certificates == null) || (opts.CertificateIndex < 0) || (opts.CertificateIndex >= certificates.Count))
+                throw new Exception("No certificate at index " + opts.CertificateIndex + " in " + opts.CMSFile);
+            System.IO.File.WriteAllBytes(opts.CertificateFile, certificates[opts.CertificateIndex].GetDerEncoded());
 
             return 0;
         }

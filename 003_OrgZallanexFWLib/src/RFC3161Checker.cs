@@ -21,7 +21,7 @@ namespace Org.Zallanex.FWLib {
             if (!sigdata.EncapContentInfo.ContentType.Equals(PkcsObjectIdentifiers.IdCTTstInfo)) {
                 throw new SecurityException("Invalid timestamped CMS (Content is not a TSTInfo)");
             }
-            TstInfo tst = TstInfo.GetInstance(sigdata.EncapContentInfo.Content);
+            TstInfo tst = TstInfo.GetInstance(Asn1Object.FromByteArray(Asn1OctetString.GetInstance(sigdata.EncapContentInfo.Content).GetOctets()));
             byte[] tsthash = tst.MessageImprint.GetHashedMessage();
             // The hash algorithm is the one named in the token, so the imprint is recomputed with
             // that same algorithm.
