@@ -28,8 +28,12 @@ namespace Org.Zallanex.Crypto {
                     chain.ChainPolicy.ExtraStore.AddRange(extraStore);
                 }
                 if (trustAnchor != null) {
+                    // An anchor that is not self-signed leaves the chain partial above it; what lies
+                    // above the anchor is not checked.
                     chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
                     chain.ChainPolicy.CustomTrustStore.Add(trustAnchor);
+                    chain.ChainPolicy.ExtraStore.Add(trustAnchor);
+                    chain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
                 }
                 if (policy == ChainVerificationPolicy.VerifyAll) {
                     chain.ChainPolicy.RevocationMode = X509RevocationMode.Online;
@@ -38,20 +42,18 @@ namespace Org.Zallanex.Crypto {
                     chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
                     chain.ChainPolicy.DisableCertificateDownloads = (policy == ChainVerificationPolicy.StrictPKIX);
                 }
-                bool valid = chain.Build(certificate);
-                X509Certificate2[] elements = chain.ChainElements.Select(e => e.Certificate).ToArray();
-                string status = string.Join(", ", chain.ChainStatus.Select(s => s.Status + " (" + s.StatusInformation.Trim() + ")"));
-                if (valid && (trustAnchor != null) && !elements.Last().RawData.SequenceEqual(trustAnchor.RawData)) {
-                    valid = false;
-                    status = "chain does not end at the trust anchor";
-                }
-                if (!valid) {
+                chain.Build(certificate);
+                X509ChainElement[] elements = chain.ChainElements.ToArray();
+                int end = (trustAnchor == null) ? elements.Length - 1 : Array.FindIndex(elements, e => e.Certificate.RawData.SequenceEqual(trustAnchor.RawData));
+                X509ChainStatus[] failures = (trustAnchor == null) ? chain.ChainStatus : elements.Take(Math.Max(end, 0)).SelectMany(e => e.ChainElementStatus).ToArray();
+                string status = (end < 0) ? "chain does not end at the trust anchor" : string.Join(", ", failures.Select(s => s.Status + " (" + s.StatusInformation.Trim() + ")"));
+                if ((end < 0) || (failures.Length > 0)) {
                     if (throwOnError) {
                         throw new SecurityException("Invalid certificate chain for '" + certificate.Subject + "': " + status);
                     }
                     return null;
                 }
-                return elements;
+                return elements.Take(end + 1).Select(e => e.Certificate).ToArray();
             }
         }
     }
