@@ -67,6 +67,13 @@ namespace Security.Tests {
                 store.Open(OpenFlags.ReadWrite);
                 store.Add(c);
             }
+            Installed(name, c);
+        }
+
+        /// <summary>
+        /// Removes the certificate from that store when the tests end.
+        /// </summary>
+        public void Installed(StoreName name, X509Certificate2 c) {
             installed.Add((name, c));
         }
 

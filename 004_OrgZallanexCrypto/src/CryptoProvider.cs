@@ -15,7 +15,7 @@ namespace Org.Zallanex.PKIToolbox {
         public static CryptoProvider Core {
             get {
                 Environment.SpecialFolder root = PKIConfiguration.Machine ? Environment.SpecialFolder.CommonApplicationData : Environment.SpecialFolder.LocalApplicationData;
-                return new CryptoProvider("core", Path.Combine(Environment.GetFolderPath(root), "Zallanex", "keys"));
+                return new CryptoProvider("core", Path.Combine(Environment.GetFolderPath(root, Environment.SpecialFolderOption.DoNotVerify), "Zallanex", "keys"));
             }
         }
 

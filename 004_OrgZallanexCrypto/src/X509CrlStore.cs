@@ -15,7 +15,7 @@ namespace Org.Zallanex.Crypto {
         /// The folder of a store's CRLs: LocalApplicationData/Zallanex/crls/LOCATION/NAME.
         /// </summary>
         static string Folder(X509Store store) {
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Zallanex", "crls", store.Location.ToString(), store.Name);
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "Zallanex", "crls", store.Location.ToString(), store.Name);
         }
 
         /// <summary>
