@@ -15,9 +15,7 @@ namespace Org.Zallanex.Crypto {
         /// </summary>
         public static X509Certificate2 GetCertificateByCN(X509Store[] stores, string cn) {
             foreach (X509Store store in stores) {
-                try {
-                    store.Open(OpenFlags.ReadOnly | OpenFlags.OpenExistingOnly);
-                } catch (Exception ex) when ((ex is CryptographicException) || (ex is PlatformNotSupportedException)) {
+                if (!TryOpen(store, OpenFlags.ReadOnly)) {
                     continue;
                 }
                 try {
@@ -30,6 +28,18 @@ namespace Org.Zallanex.Crypto {
                 }
             }
             return null;
+        }
+
+        /// <summary>
+        /// Opens an existing store; false when it does not exist or cannot be opened so here.
+        /// </summary>
+        internal static bool TryOpen(X509Store store, OpenFlags flags) {
+            try {
+                store.Open(flags | OpenFlags.OpenExistingOnly);
+                return true;
+            } catch (Exception ex) when ((ex is CryptographicException) || (ex is PlatformNotSupportedException)) {
+                return false;
+            }
         }
 
         /// <summary>
@@ -75,9 +85,7 @@ namespace Org.Zallanex.Crypto {
         public static void PurgeCertificateByCN(string cn, X509Store[] stores) {
             int removed = 0;
             foreach (X509Store store in stores) {
-                try {
-                    store.Open(OpenFlags.ReadWrite | OpenFlags.OpenExistingOnly);
-                } catch (Exception ex) when ((ex is CryptographicException) || (ex is PlatformNotSupportedException)) {
+                if (!TryOpen(store, OpenFlags.ReadWrite)) {
                     continue;
                 }
                 try {

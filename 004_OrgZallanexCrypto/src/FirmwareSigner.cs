@@ -126,13 +126,10 @@ namespace Org.Zallanex.PKIToolbox {
         static X509Certificate2[] BuildChain(X509Certificate2 signer) {
             using (X509Chain chain = new X509Chain()) {
                 foreach (X509Store store in PKIConfiguration.PKICA) {
-                    try {
-                        store.Open(OpenFlags.ReadOnly | OpenFlags.OpenExistingOnly);
-                    } catch (CryptographicException) {
-                        continue;
+                    if (CertificateStore.TryOpen(store, OpenFlags.ReadOnly)) {
+                        chain.ChainPolicy.ExtraStore.AddRange(store.Certificates);
+                        store.Close();
                     }
-                    chain.ChainPolicy.ExtraStore.AddRange(store.Certificates);
-                    store.Close();
                 }
                 chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
                 chain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllFlags;
