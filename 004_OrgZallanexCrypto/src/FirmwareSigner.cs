@@ -64,7 +64,7 @@ namespace Org.Zallanex.PKIToolbox {
         }
 
         static ContentInfo SignedContent(X509Certificate2 signer, X509Certificate2Collection certificates, DerObjectIdentifier contentType, byte[] content, byte[] digest, X509Certificate2 timestamper, HashAlgorithmName hashAlgorithm, RSASignaturePadding padding) {
-            AlgorithmIdentifier digestAlgorithm = new AlgorithmIdentifier(new DerObjectIdentifier(CryptoConfig.MapNameToOID(hashAlgorithm.Name)));
+            AlgorithmIdentifier digestAlgorithm = DigestAlgorithm(hashAlgorithm);
             Asn1Set signedAttributes = new DerSet(new Asn1EncodableVector(
                 new Attribute(CmsAttributes.ContentType, new DerSet(contentType)),
                 new Attribute(CmsAttributes.SigningTime, new DerSet(new Time(DateTime.UtcNow))),
@@ -108,7 +108,7 @@ namespace Org.Zallanex.PKIToolbox {
         /// the timestamper's key.
         /// </summary>
         static ContentInfo TimeStampToken(X509Certificate2 timestamper, byte[] signature, HashAlgorithmName hashAlgorithm, RSASignaturePadding padding) {
-            AlgorithmIdentifier digestAlgorithm = new AlgorithmIdentifier(new DerObjectIdentifier(CryptoConfig.MapNameToOID(hashAlgorithm.Name)));
+            AlgorithmIdentifier digestAlgorithm = DigestAlgorithm(hashAlgorithm);
             byte[] tstInfo;
             using (HashAlgorithm hash = CryptoConfig.CreateFromName(hashAlgorithm.Name) as HashAlgorithm) {
                 tstInfo = new TstInfo(TimeStampPolicy,
@@ -136,6 +136,10 @@ namespace Org.Zallanex.PKIToolbox {
                 chain.Build(signer);
                 return chain.ChainElements.Select(e => e.Certificate).ToArray();
             }
+        }
+
+        static AlgorithmIdentifier DigestAlgorithm(HashAlgorithmName hashAlgorithm) {
+            return new AlgorithmIdentifier(new DerObjectIdentifier(CryptoConfig.MapNameToOID(hashAlgorithm.Name)));
         }
 
         static byte[] ReadAll(Stream input) {
