@@ -5,6 +5,8 @@ using System.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using fwsign;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.Cms;
 using Org.Zallanex.Crypto;
 using Org.Zallanex.FWLib;
 using Xunit;
@@ -38,6 +40,17 @@ namespace Security.Tests {
             new FirmwareChecker(pki.Master, 0, ChainVerificationPolicy.JustVerify).ValidateFirmware(Sign(pki.EcSigner, "-f", firmware, "--enveloped", "-c", "fullchain"));
             string hash = pki.Write("fw.hash", SHA256.HashData(System.IO.File.ReadAllBytes(firmware)));
             Validate(new FirmwareChecker(pki.Master, 0, ChainVerificationPolicy.JustVerify), Sign(pki.Signer, "-h", hash, "--pss", "-c", "signmaster"), firmware);
+
+            // Two signers on one detached stream, the second signing the content without signed attributes.
+            SignedData rsa = SignedData.GetInstance(ContentInfo.GetInstance(Asn1Object.FromByteArray(Sign(pki.Signer, "-f", firmware))).Content);
+            SignedData ec = SignedData.GetInstance(ContentInfo.GetInstance(Asn1Object.FromByteArray(Sign(pki.EcSigner, "-f", firmware))).Content);
+            SignerInfo si = SignerInfo.GetInstance(rsa.SignerInfos[0]);
+            byte[] signature = pki.Signer.GetRSAPrivateKey().SignData(System.IO.File.ReadAllBytes(firmware), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            SignerInfo noattrs = new SignerInfo(si.SignerID, si.DigestAlgorithm, (Asn1Set) null, si.DigestEncryptionAlgorithm, new DerOctetString(signature), null);
+            Asn1EncodableVector certs = new Asn1EncodableVector(rsa.Certificates.ToArray());
+            certs.Add(ec.Certificates.ToArray());
+            SignedData two = new SignedData(rsa.DigestAlgorithms, rsa.EncapContentInfo, new DerSet(certs), null, new DerSet(ec.SignerInfos[0], noattrs));
+            Validate(new FirmwareChecker(pki.Master, 0, ChainVerificationPolicy.JustVerify), new ContentInfo(CmsObjectIdentifiers.SignedData, two).GetDerEncoded(), firmware);
         }
 
         [Fact]

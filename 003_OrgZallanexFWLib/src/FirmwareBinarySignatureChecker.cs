@@ -25,11 +25,11 @@ namespace Org.Zallanex.FWLib {
         /// </summary>
         public void ValidateHash(byte[] hash, byte[] signature, HashAlgorithmName hashName, RSASignaturePadding padding) {
             bool ret = false;
-            RSA rsa = signer.GetRSAPublicKey();
+            using RSA rsa = signer.GetRSAPublicKey();
             if (rsa != null) {
                 ret = rsa.VerifyHash(hash, signature, hashName, padding);
             } else {
-                ECDsa ecdsa = signer.GetECDsaPublicKey();
+                using ECDsa ecdsa = signer.GetECDsaPublicKey();
                 if (ecdsa != null) {
                     byte[] raw = ECDSALib.SignatureDerToRaw(0, signature);
                     ret = ecdsa.VerifyHash(hash, raw);
@@ -44,11 +44,11 @@ namespace Org.Zallanex.FWLib {
         /// </summary>
         public void ValidateHashRAW(byte[] hash, byte[] signature, HashAlgorithmName hashName, RSASignaturePadding padding) {
             bool ret = false;
-            RSA rsa = signer.GetRSAPublicKey();
+            using RSA rsa = signer.GetRSAPublicKey();
             if (rsa != null) {
                 ret = rsa.VerifyHash(hash, signature, hashName, padding);
             } else {
-                ECDsa ecdsa = signer.GetECDsaPublicKey();
+                using ECDsa ecdsa = signer.GetECDsaPublicKey();
                 if (ecdsa != null) {
                     ret = ecdsa.VerifyHash(hash, signature);
                 }

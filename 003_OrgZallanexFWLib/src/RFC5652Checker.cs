@@ -66,12 +66,16 @@ namespace Org.Zallanex.FWLib {
                 certificates = new X509Certificate2Collection();
                 // Non-certificate choices in the certificate set are not filtered out here; every
                 // entry is converted to X509Certificate2.
-                foreach (Asn1Encodable certificate in sigdata.Certificates) {
-                    X509Certificate2 c = new X509Certificate2(certificate.GetEncoded());
-                    Trace.TraceInformation("  " + c.Subject);
-                    certificates.Add(c);
+                if (sigdata.Certificates != null) {
+                    foreach (Asn1Encodable certificate in sigdata.Certificates) {
+                        X509Certificate2 c = new X509Certificate2(certificate.GetEncoded());
+                        Trace.TraceInformation("  " + c.Subject);
+                        certificates.Add(c);
+                    }
                 }
                 firstchain = null;
+                // Every signer hashes a detached stream from where it stood on entry.
+                long contentstart = ((content != null) && content.CanSeek) ? content.Position : 0;
                 // Get signers
                 if ((sigdata.SignerInfos == null) || (sigdata.SignerInfos.Count == 0)) {
                     throw new CryptographicException("No SignerInfo in CMS");
@@ -116,9 +120,11 @@ namespace Org.Zallanex.FWLib {
                     HashAlgorithmName hashname = new HashAlgorithmName(hashoid.FriendlyName.ToUpper());
                     HashAlgorithm hash = HashAlgorithm.Create(hashoid.FriendlyName);
                     byte[] msgDigest = null;
-                    // A detached stream is read from its current position to the end; a second
-                    // signer would hash an already consumed stream.
+                    // A detached stream is read from its position on entry to the end.
                     if (content != null) {
+                        if (content.CanSeek) {
+                            content.Position = contentstart;
+                        }
                         msgDigest = hash.ComputeHash(content);
                     } else if (sigdata.EncapContentInfo.Content != null) {
                         // Content is enclosed to CMS
@@ -128,15 +134,17 @@ namespace Org.Zallanex.FWLib {
                     }
                     // Check authenticated attributes Signature
                     bool success = false;
-                    // The signature covers the DER re-encoding of the signed attributes, not the
-                    // content, so the content is tied in only by the MessageDigest check below.
+                    // The signature covers the DER re-encoding of the signed attributes, which tie
+                    // in the content by the MessageDigest check below; without signed attributes
+                    // it covers the content digest itself.
+                    byte[] signedhash = (signerinfo.AuthenticatedAttributes != null) ? hash.ComputeHash(signerinfo.AuthenticatedAttributes.GetEncoded("DER")) : msgDigest;
                     if (signerinfo.DigestEncryptionAlgorithm.Algorithm.Equals(PkcsObjectIdentifiers.RsaEncryption)) {
                         RSA rsakey = signerCertificate.GetRSAPublicKey();
                         if (rsakey == null) {
                             throw new CryptographicException("Mismatch between certificate & signature");
                         }
                         Trace.TraceInformation("Psa PKCS1 v1.5 with " + hashname.ToString());
-                        success = rsakey.VerifyData(signerinfo.AuthenticatedAttributes.GetEncoded("DER"), signerinfo.EncryptedDigest.GetOctets(), hashname, RSASignaturePadding.Pkcs1);
+                        success = rsakey.VerifyHash(signedhash, signerinfo.EncryptedDigest.GetOctets(), hashname, RSASignaturePadding.Pkcs1);
                     } else if (signerinfo.DigestEncryptionAlgorithm.Algorithm.Equals(PkcsObjectIdentifiers.IdRsassaPss)) {
                         Asn1Encodable pssparam = signerinfo.DigestEncryptionAlgorithm.Parameters;
                         if (pssparam == null) {
@@ -158,11 +166,8 @@ namespace Org.Zallanex.FWLib {
                             throw new CryptographicException("Mismatch between certificate & signature");
                         }
                         Trace.TraceInformation("Psa PKCS1 v2.1 (PSS) with " + hashname.ToString());
-                        byte[] der = signerinfo.AuthenticatedAttributes.GetEncoded("DER");
-                        // The hash is computed here so that the signer's digest algorithm is used.
-                        byte[] hder = hash.ComputeHash(der);
                         byte[] ebuffer = signerinfo.EncryptedDigest.GetOctets();
-                        success = rsakey.VerifyHash(hder, ebuffer, hashname, RSASignaturePadding.Pss);
+                        success = rsakey.VerifyHash(signedhash, ebuffer, hashname, RSASignaturePadding.Pss);
                     } else if (signerinfo.DigestEncryptionAlgorithm.Algorithm.Equals(X9ObjectIdentifiers.ECDsaWithSha1) ||
                         signerinfo.DigestEncryptionAlgorithm.Algorithm.Equals(X9ObjectIdentifiers.ECDsaWithSha256) ||
                         signerinfo.DigestEncryptionAlgorithm.Algorithm.Equals(X9ObjectIdentifiers.ECDsaWithSha384) ||
@@ -183,7 +188,7 @@ namespace Org.Zallanex.FWLib {
                         // CMS carries ECDSA signatures in DER, but .NET verifies the raw form.
                         byte[] ebuffer = ECDSALib.SignatureDerToRaw(0, signerinfo.EncryptedDigest.GetOctets());
 
-                        success = ecdsakey.VerifyData(signerinfo.AuthenticatedAttributes.GetEncoded("DER"), ebuffer, hashname);
+                        success = ecdsakey.VerifyHash(signedhash, ebuffer);
                     } else {
                         throw new CryptographicException("Not supported DigestEncryptionAlgorithm in SignerInfo");
                     }
@@ -192,7 +197,7 @@ namespace Org.Zallanex.FWLib {
                     }
                     // Check authenticated attributes content
                     DateTime time = DateTime.Now;
-                    AttributeTable atts = new AttributeTable(signerinfo.AuthenticatedAttributes);
+                    AttributeTable atts = (signerinfo.AuthenticatedAttributes != null) ? new AttributeTable(signerinfo.AuthenticatedAttributes) : null;
                     if (atts != null) {
                         // Check Content type
                         Asn1EncodableVector attrib = atts.GetAll(CmsAttributes.ContentType);
