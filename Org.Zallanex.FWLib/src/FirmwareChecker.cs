@@ -63,7 +63,7 @@ namespace Org.Zallanex.FWLib
             // The counter comes from the signer subject's SERIALNUMBER component; a subject
             // without it leaves the counter untouched. Splitting on ", " assumes that separator in
             // the subject string.
-            string serial = e.Sicertificate.Subject.Split(new String[] { ", " }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault(s => s.StartsWith("SERIALNUMBER="));
+            string serial = e.SignerCertificate.Subject.Split(new String[] { ", " }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault(s => s.StartsWith("SERIALNUMBER="));
             if (serial != null) {
                 // 13 is the length of "SERIALNUMBER=". A non-numeric value makes Int32.Parse
                 // throw, which rejects the package.

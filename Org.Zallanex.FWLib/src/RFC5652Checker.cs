@@ -22,7 +22,7 @@ namespace Org.Zallanex.FWLib {
     /// </summary>
     internal class CMSEventArgs : EventArgs {
         internal X509Certificate2[] Chain { get; set; }
-        internal X509Certificate2 Sicertificate { get; set; }
+        internal X509Certificate2 SignerCertificate { get; set; }
     }
 
 
@@ -294,7 +294,7 @@ namespace Org.Zallanex.FWLib {
                         firstchain = cms_chain;
                     }
                     if (SpecificAnalysis != null) {
-                        CMSEventArgs e = new CMSEventArgs { Chain = cms_chain, Sicertificate = signerCertificate };
+                        CMSEventArgs e = new CMSEventArgs { Chain = cms_chain, SignerCertificate = signerCertificate };
                         SpecificAnalysis(this, e);
                     }
                     Trace.TraceInformation("Verification OK");

@@ -255,9 +255,9 @@ namespace fwsign {
                     ids.AddRange(EncodePrintableString(deviceId.Value));
                 }
 
-                var settingss = from id in d.Elements("configuration").Elements("settings").Elements() select id;
-                var valuess = new List<Byte>();
-                foreach (var s in settingss) {
+                var settings = from id in d.Elements("configuration").Elements("settings").Elements() select id;
+                var values = new List<Byte>();
+                foreach (var s in settings) {
 
                     var value = new List<Byte>();
                     X509Certificate2 devmaster;
@@ -282,23 +282,23 @@ namespace fwsign {
                     }
                     // Each setting becomes its own SEQUENCE { OID [, value] } inside the settings
                     // SEQUENCE.
-                    valuess.AddRange(EncodeStructure(value.ToArray()));
+                    values.AddRange(EncodeStructure(value.ToArray()));
                 }
 
-                var customsetting = new List<Byte>();
+                var configuration = new List<Byte>();
                 // Output is SEQUENCE { INTEGER 1, SEQUENCE ids, SEQUENCE settings }; 1 acts as the
                 // format version.
-                customsetting.AddRange(EncodeInteger(1));
-                customsetting.AddRange(EncodeStructure(ids.ToArray()));
-                customsetting.AddRange(EncodeStructure(valuess.ToArray()));
+                configuration.AddRange(EncodeInteger(1));
+                configuration.AddRange(EncodeStructure(ids.ToArray()));
+                configuration.AddRange(EncodeStructure(values.ToArray()));
 
-                System.IO.File.WriteAllBytes(opts.OutputFile, EncodeStructure(customsetting.ToArray()));
+                System.IO.File.WriteAllBytes(opts.OutputFile, EncodeStructure(configuration.ToArray()));
 
             } else if (d.Elements("configuration").Elements("customersettings").Count() > 0) {
 
-                var customettings = from id in d.Elements("configuration").Elements("customersettings").Elements() select id;
+                var customerSettings = from id in d.Elements("configuration").Elements("customersettings").Elements() select id;
                 List<Byte> values = new List<Byte>();
-                foreach (var setting in customettings) {
+                foreach (var setting in customerSettings) {
                     var value = new List<Byte>();
 
                     switch (setting.Name.LocalName) {
@@ -327,13 +327,13 @@ namespace fwsign {
                 }
 
                 {
-                    var customsetting = new List<Byte>();
-                    customsetting.AddRange(EncodeInteger(1));
+                    var configuration = new List<Byte>();
+                    configuration.AddRange(EncodeInteger(1));
                     // Customer settings carry no device ids, so the id SEQUENCE is empty but kept
                     // to preserve the same layout.
-                    customsetting.AddRange(EncodeStructure(new Byte[0]));
-                    customsetting.AddRange(EncodeStructure(values.ToArray()));
-                    System.IO.File.WriteAllBytes(opts.OutputFile, EncodeStructure(customsetting.ToArray()));
+                    configuration.AddRange(EncodeStructure(new Byte[0]));
+                    configuration.AddRange(EncodeStructure(values.ToArray()));
+                    System.IO.File.WriteAllBytes(opts.OutputFile, EncodeStructure(configuration.ToArray()));
                 }
             } else {
                 // Schema validation passed, but neither known section has any child elements.

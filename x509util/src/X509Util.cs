@@ -194,7 +194,7 @@ namespace x509util
             };
             X509Certificate2 certificate = CertificateStore.GetCertificateByCNOrFile(storeToInvestigate, opts.CertificateURI);
 
-            byte[] subjectPublicKeyInfo;
+            byte[] encodedKeyValue;
             if (opts.Output == null)
             {
                 // The default name comes from the subject CN, so a file for "Foo" becomes
@@ -204,7 +204,7 @@ namespace x509util
             }
             // This is only the key bit string, without an algorithm identifier; the binary output
             // is written exactly so.
-            subjectPublicKeyInfo = certificate.PublicKey.EncodedKeyValue.RawData;
+            encodedKeyValue = certificate.PublicKey.EncodedKeyValue.RawData;
 
             // The comparison is case-sensitive, so ".PEM" gets the binary form.
             if (opts.Output.EndsWith(".pem"))
@@ -241,7 +241,7 @@ namespace x509util
                 else
                     throw new SecurityException("Unknow cryptographic algorithm");
 
-                SubjectPublicKeyInfo spki = new SubjectPublicKeyInfo(aid, subjectPublicKeyInfo);
+                SubjectPublicKeyInfo spki = new SubjectPublicKeyInfo(aid, encodedKeyValue);
 
                 // An existing output file is overwritten rather than appended.
                 using (StreamWriter sw = new StreamWriter(opts.Output, false))
@@ -253,7 +253,7 @@ namespace x509util
                 }
             }
             else
-                System.IO.File.WriteAllBytes(opts.Output, subjectPublicKeyInfo);
+                System.IO.File.WriteAllBytes(opts.Output, encodedKeyValue);
 
             return 0;
         }
