@@ -97,7 +97,7 @@ namespace Org.Zallanex.FWLib
             RFC5652Checker checkcms = new RFC5652Checker(TrustAnchorCA, TimestampCA);
             // The handler runs once per signer after its chain is built, so the master and counter
             // rules apply to every signer.
-            checkcms.SpecificAnalysis += new EventHandler<CMSEventArgs>(CMSFirmwareCheckAndUpdateSecuritySetting);
+            checkcms.SpecificAnalysis += CMSFirmwareCheckAndUpdateSecuritySetting;
             X509Certificate2Collection certificates;
             X509Certificate2[] firstchain;
             checkcms.ValidateCMS(cmsdata, content, Policy, out certificates, out firstchain, UserExtraStore);

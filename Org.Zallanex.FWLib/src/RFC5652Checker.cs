@@ -166,8 +166,7 @@ namespace Org.Zallanex.FWLib {
                             throw new CryptographicException("Mismatch between certificate & signature");
                         }
                         Trace.TraceInformation("Psa PKCS1 v2.1 (PSS) with " + hashname.ToString());
-                        byte[] ebuffer = signerinfo.EncryptedDigest.GetOctets();
-                        success = rsakey.VerifyHash(signedhash, ebuffer, hashname, RSASignaturePadding.Pss);
+                        success = rsakey.VerifyHash(signedhash, signerinfo.EncryptedDigest.GetOctets(), hashname, RSASignaturePadding.Pss);
                     } else if (signerinfo.DigestEncryptionAlgorithm.Algorithm.Equals(X9ObjectIdentifiers.ECDsaWithSha1) ||
                         signerinfo.DigestEncryptionAlgorithm.Algorithm.Equals(X9ObjectIdentifiers.ECDsaWithSha256) ||
                         signerinfo.DigestEncryptionAlgorithm.Algorithm.Equals(X9ObjectIdentifiers.ECDsaWithSha384) ||

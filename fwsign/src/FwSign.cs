@@ -56,7 +56,6 @@ namespace fwsign {
             // PKIStorage or PKICA.
             PKIConfiguration.Configure(opts.Machine, opts.Verbose);
             // Firmware
-            HashAlgorithmName hashAlgoName = HashAlgorithmName.SHA256;
             Stream input;
             InputDataType inputDataType;
             if (opts.FirmwareFile != null) {
@@ -103,10 +102,10 @@ namespace fwsign {
                     if (cmsmaster == null)
                         throw new Exception("New Master  '" + opts.NewMaster + "'  not found in " + C2S(PKIConfiguration.PKICA) + " !");
                 }
-                // The hash is always SHA-256; the local hashAlgoName is not passed.
+                // The hash is always SHA-256.
                 var cms = ComputeCMS(signer, ts, chainparse, cmsmaster, input,inputDataType, false, HashAlgorithmName.SHA256,opts.Padding);
 
-                //OutPUT
+                //Output
                 Console.WriteLine("  Write " + opts.CMSFile);
                 System.IO.File.WriteAllBytes(opts.CMSFile, cms);
             } finally {

@@ -248,7 +248,7 @@ namespace x509util
                 {
                     sw.WriteLine("-----BEGIN PUBLIC KEY-----");
                     // InsertLineBreaks wraps the base64 at 76 characters per line.
-                    sw.WriteLine(Convert.ToBase64String((spki.GetDerEncoded()), Base64FormattingOptions.InsertLineBreaks));
+                    sw.WriteLine(Convert.ToBase64String(spki.GetDerEncoded(), Base64FormattingOptions.InsertLineBreaks));
                     sw.WriteLine("-----END PUBLIC KEY-----");
                 }
             }
@@ -281,7 +281,7 @@ namespace x509util
             {
                 sw.WriteLine("-----BEGIN CERTIFICATE-----");
                 // Cert content type exports the DER certificate only, without any private key.
-                sw.WriteLine(Convert.ToBase64String((certificate.Export(X509ContentType.Cert)), Base64FormattingOptions.InsertLineBreaks));
+                sw.WriteLine(Convert.ToBase64String(certificate.Export(X509ContentType.Cert), Base64FormattingOptions.InsertLineBreaks));
                 sw.WriteLine("-----END CERTIFICATE-----");
             }
 
